@@ -1,0 +1,6 @@
+using norleRen;
+
+namespace norleRen
+{
+    public delegate void ConfigureEventHandler(ConfigureEventArgs e);
+}
