@@ -186,18 +186,15 @@ namespace norleRen
     private void Initialize_Core()
     {
 
-      // This runs before the settings are copied, so it uses the UseEnvPath value from the
-      // previous load.
-      if (_useEnvPath)
-        SystemInfo.FindBinPath("php", "php", ref _phpBin);
-
-
       _scheme = bq.Scheme;
       _host = bq.Host;
       _port = bq.Port;
       _documentRoot = bq.DocumentRoot;
       _logging = bq.Logging;
       _useEnvPath = bq.UseEnvPath;
+
+      if (_useEnvPath)
+        SystemInfo.FindBinPath("php", "php", ref _phpBin);
     }
 
     /// <summary>
