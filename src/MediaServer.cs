@@ -378,6 +378,13 @@ namespace norleRen
             string value = default;
             _needsSort = false;
 
+            // 13桁の時刻だけのクエリは今の一覧の続きのブロックを返す
+            if (_regexTime.IsMatch(url.Query))
+            {
+                _needReload = false;
+                return DIR(context, url);
+            }
+
             Dictionary<string, string> args = url.ParseArgs();
             if (args.Count > 0)
             {
