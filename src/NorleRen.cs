@@ -128,7 +128,7 @@ namespace norleRen
     protected string _accessLog = Settings.GetLogPath("access.log");
 
     /// <summary>PHPのエラー正規表現</summary>
-    private readonly Regex _regexPHPError = new Regex(@"^Parse\x20error:.*$", RegexOptions.Multiline);
+    private readonly Regex _regexPHPError = new Regex(@"^(PHP\x20)?Parse\x20error:.*$", RegexOptions.Multiline);
     /// <summary>ドキュメントルートを含むIndexページの正規表現</summary>
     private readonly Regex _regexIndex = new Regex(@"index\.(php|html?)$", RegexOptions.IgnoreCase);
 
@@ -706,8 +706,8 @@ namespace norleRen
       if (!File.Exists(path))
         return Error(context, "指定されたファイルは存在しません.", HttpStatusCode.NotFound);
       // Each argument is quoted so that spaces or quotes in the path or query values reach PHP as
-      // one argument each.
-      var args = QuoteArgument(path);
+      // one argument each; the full path has its separators made one kind, as php needs outside Windows.
+      var args = QuoteArgument(Path.GetFullPath(path));
       // Query pairs are passed as separate key=value command-line arguments, not through the PHP
       // request environment.
       if (url is object && url.Queries.Count > 0)
