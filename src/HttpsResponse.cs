@@ -32,7 +32,7 @@ namespace norleRen
             using (var ns = new NetworkStream(_client))
             using (var ss = new SslStream(ns))
             {
-                if (!ss.CanRead) return;
+                if (!ns.CanRead) return;
 
                 // Throws if the client does not complete the TLS handshake; Final is then skipped
                 // and the socket stays open.
