@@ -207,6 +207,21 @@ namespace norleRen.Tests
         }
 
         [Fact]
+        public void SaveModeKeepsOnlyTheLatestEncode()
+        {
+            _server.Stop();
+            _server.Dispose();
+            File.AppendAllText(Path.Combine(_dir, "log", "setting.txt"), "CacheCount=5\nSaveMode=True\n");
+            Start();
+            string a = Item("drama/news 01.mp4"), b = Item("drama/news 02.mp4");
+            Page("/view.video?" + a);
+            Assert.True(Work.WaitFor(() => Encoded(a)));
+            Page("/view.video?" + b);
+            Assert.True(Work.WaitFor(() => Encoded(b)));
+            Assert.Equal(new[] { Cache(b) }, Directory.GetDirectories(Path.Combine(_dir, "html", "ts")));
+        }
+
+        [Fact]
         public void ConsoleCommandsDeleteInfoCheckAndExit()
         {
             var a = Item("drama/news 01.mp4");
