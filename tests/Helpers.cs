@@ -19,7 +19,7 @@ namespace norleRen.Tests
 
         static string FindRepo()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var dir = Path.GetDirectoryName(typeof(Work).Assembly.Location);
             while (!File.Exists(Path.Combine(dir, "stubs", "cmd"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             return dir;
         }

@@ -12,7 +12,7 @@ namespace norleRen.Tests
     /// <summary>HttpsResponse on an accepted socket, read back through an SslStream client.</summary>
     public class HttpsResponseTests
     {
-        static readonly string _p12 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "test.p12");
+        static readonly string _p12 = Path.Combine(Work.Repo, "tests", "data", "test.p12");
 
         [Fact]
         public void SendAnswersStatusHeadersAndBodyOverTls()
@@ -20,23 +20,28 @@ namespace norleRen.Tests
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var server = Task.Run(() =>
-            {
-                using (var socket = listener.AcceptSocket())
-                    new HttpsResponse(socket, _p12, "test") { ContentType = "text/html" }.Send(Encoding.UTF8.GetBytes("<p>secure</p>"));
-            });
-
+            // The client's SslStream is made before the server's: Mono can deadlock when two threads
+            // make the first SslStream of a process at once.
             using (var client = new TcpClient("127.0.0.1", port))
             using (var ssl = new SslStream(client.GetStream(), false, (s, c, ch, e) => true))
             {
+                var server = Task.Run(() =>
+                {
+                    using (var socket = listener.AcceptSocket())
+                    {
+                        var response = new HttpsResponse(socket, _p12, "test") { ContentType = "text/html" };
+                        response.Send(Encoding.UTF8.GetBytes("<p>secure</p>"));
+                        response.Dispose();
+                    }
+                });
                 ssl.AuthenticateAsClient("localhost");
-                var response = new StreamReader(ssl, Encoding.UTF8).ReadToEnd();
-                Assert.StartsWith("HTTP/1.1 200 OK", response);
-                Assert.Contains("Content-Type: text/html; charset=UTF-8", response);
-                Assert.Contains("Content-Length: 13", response);
-                Assert.EndsWith("\n\n<p>secure</p>", response);
+                var text = new StreamReader(ssl, Encoding.UTF8).ReadToEnd();
+                Assert.StartsWith("HTTP/1.1 200 OK", text);
+                Assert.Contains("Content-Type: text/html; charset=UTF-8", text);
+                Assert.Contains("Content-Length: 13", text);
+                Assert.EndsWith("\n\n<p>secure</p>", text);
+                Assert.True(Work.WaitFor(() => server.IsCompleted, 10));
             }
-            Assert.True(Work.WaitFor(() => server.IsCompleted, 10));
             listener.Stop();
         }
 

@@ -84,7 +84,8 @@ namespace norleRen.Tests
         bool Encoded(string guid)
         {
             var playlist = Path.Combine(Cache(guid), "video.m3u8");
-            return File.Exists(playlist) && File.ReadAllText(playlist).Contains("#EXT-X-ENDLIST") && Page("/list.dir").Contains("?" + guid);
+            return File.Exists(playlist) && File.ReadAllText(playlist).Contains("#EXT-X-ENDLIST")
+                && Regex.Match(Page("/list.dir"), "<h2>Cached</h2>.*<!-- start -->", RegexOptions.Singleline).Value.Contains("?" + guid);
         }
 
         [Fact]
