@@ -30,16 +30,22 @@ namespace norleRen.Tests
         public static string Folder(string settings)
         {
             var dir = Path.Combine(Path.GetTempPath(), "norleRen-" + Guid.NewGuid().ToString("N"));
-            foreach (var f in Directory.GetFiles(Path.Combine(Repo, "html"), "*", SearchOption.AllDirectories))
-            {
-                var to = Path.Combine(dir, f.Substring(Repo.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
+            Copy(Path.Combine(Repo, "html"), Path.Combine(dir, "html"));
             Directory.CreateDirectory(Path.Combine(dir, "log"));
             File.WriteAllText(Path.Combine(dir, "log", "setting.txt"), settings);
             Environment.CurrentDirectory = dir;
             return dir;
+        }
+
+        /// <summary>Copies a folder with everything below it.</summary>
+        public static void Copy(string from, string to)
+        {
+            foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var file = Path.Combine(to, f.Substring(from.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.Copy(f, file);
+            }
         }
 
         public static string Send(int port, string request)

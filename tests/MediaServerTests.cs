@@ -23,16 +23,10 @@ namespace norleRen.Tests
 
         public MediaServerTests()
         {
-            _dir = Work.Folder($"Port={_port}\nSocketPort={_port + 1}\nUseEnvPath=True\nDisplayCount=2\nCacheCount=1\nMediaDirectory={Path.Combine(Path.GetTempPath(), "m")}\n");
+            _dir = Work.Folder($"Port={_port}\nSocketPort={_port + 1}\nUseEnvPath=True\nDisplayCount=2\nCacheCount=1\n");
             _mediaDir = Path.Combine(_dir, "media");
-            foreach (var f in Directory.GetFiles(_media.Value, "*", SearchOption.AllDirectories))
-            {
-                var to = Path.Combine(_mediaDir, f.Substring(_media.Value.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
-            var settings = Path.Combine(_dir, "log", "setting.txt");
-            File.WriteAllText(settings, File.ReadAllText(settings).Replace(Path.Combine(Path.GetTempPath(), "m"), _mediaDir));
+            Work.Copy(_media.Value, _mediaDir);
+            File.AppendAllText(Path.Combine(_dir, "log", "setting.txt"), $"MediaDirectory={_mediaDir}\n");
             Start();
         }
 
