@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -14,16 +15,15 @@ namespace norleRen
     {
         /// <summary>
         /// Alternatives are tried per position with Multiline, so each group captures from its own
-        /// line; the method line must start a line, but "Host:" may match anywhere, including
-        /// inside another header's value.
+        /// line, and each header name must start a line.
         /// </summary>
         static readonly Regex _regexHead = new Regex(
            @"^(?<METHOD>HEAD|GET|POST)\x20(?<PATH>\S+)\x20(?<VERSION>\S+)"
-            + @"|Host:\x20(?<HOST>\S+)"
+            + @"|^Host:\x20(?<HOST>\S+)"
             + @"|^Connection:\x20(?<CONNECTION>\S+)"
             + @"|^Content-Length:\x20(?<CONTENTLENGTH>.+)"
             + @"|^User-Agent:\x20(?<USERAGENT>.*)"
-            + @"|^Content-Type:\x20(?<CONTENTTYPE>.+)(;\x20charset=(?<CHARSET>.+))?"
+            + @"|^Content-Type:\x20(?<CONTENTTYPE>[^;\r\n]+)(;\x20charset=(?<CHARSET>\S+))?"
             + @"|^Origin:\x20(?<ORIGIN>.+)"
             + @"|^Accept:\x20(?<ACCEPT>.+)"
             + @"|^Referer:\x20(?<REFERER>\S+)"
@@ -31,6 +31,8 @@ namespace norleRen
             + @"|^Accept-Language:\x20(?<ACCEPTLANGUEAGE>.+)"
             + @"|^\r?\n(?<BODY>.+)"
             , RegexOptions.Multiline);
+        /// <summary>The blank line that ends the header.</summary>
+        static readonly Regex _regexHeaderEnd = new Regex(@"\r?\n\r?\n");
 
         static readonly Encoding _encoding = Encoding.UTF8;
         static readonly Dictionary<string, HttpMethod> _methods =
@@ -74,11 +76,22 @@ namespace norleRen
             // Disposing this stream does not close the socket, since the stream was created
             // without ownership, so the response can still use it afterwards.
             using (var ns = new NetworkStream(client))
+            using (var ms = new MemoryStream())
             {
-                // A single Read of at most 1024 bytes; headers or body beyond that, or arriving in
-                // a later packet, are never seen.
-                var len = ns.Read(buf, 0, buf.Length);
-                RawHeader = _encoding.GetString(buf, 0, len);
+                // Reads on, 1024 bytes at a time, until the header's blank line has come and after
+                // it the Content-Length bytes of the body, or the client stops sending.
+                var end = Match.Empty;
+                do
+                {
+                    var len = ns.Read(buf, 0, buf.Length);
+                    if (len == 0) break;
+                    ms.Write(buf, 0, len);
+                    if (end.Success) continue;
+                    RawHeader = _encoding.GetString(ms.ToArray());
+                    end = _regexHeaderEnd.Match(RawHeader);
+                    if (end.Success) ParseHeader(host);
+                } while (!end.Success || ms.Length - _encoding.GetByteCount(RawHeader.Substring(0, end.Index + end.Length)) < ContentLength);
+                RawHeader = _encoding.GetString(ms.ToArray());
             }
 
             ParseHeader(host);

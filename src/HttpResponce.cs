@@ -85,9 +85,9 @@ namespace norleRen
             sb.AppendLine(string.Format("HTTP/1.1 {0} {1}", (int)StatusCode, sMessage));
             if (StatusCode == HttpStatusCode.Found
                     && !string.IsNullOrEmpty(RedirectLocation)) sb.AppendLine("Location: " + RedirectLocation);
-            // "R" writes RFC 1123 form but does not convert, so Date must be in UTC for the "GMT"
+            // "R" writes RFC 1123 form but does not convert, so Date is turned into UTC for the "GMT"
             // suffix to be true.
-            sb.AppendLine(string.Format("Date: {0:R}", Date));
+            sb.AppendLine(string.Format("Date: {0:R}", Date.ToUniversalTime()));
             // The charset is always UTF-8, matching the encoder used for the header bytes.
             sb.AppendLine("Content-Type: " + ContentType + "; charset=UTF-8");
             // Length is the byte count of the body, not its character count.

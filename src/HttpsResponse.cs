@@ -8,10 +8,9 @@ namespace norleRen
     public class HttpsResponse : HttpResponce
     {
         /// <summary>
-        /// Static, so each new instance replaces the certificate for every instance, and Dispose on
-        /// one disposes it for all.
+        /// Each instance holds its own certificate, so one response's Dispose leaves the others'.
         /// </summary>
-        private static X509Certificate _certificate;
+        private X509Certificate _certificate;
 
         public HttpsResponse(Socket client, string cer, string pw)
             : base(client)
@@ -56,7 +55,7 @@ namespace norleRen
         public new void Dispose()
         {
             base.Dispose();
-            _certificate.Dispose();
+            _certificate?.Dispose();
             _certificate = null;
             GC.SuppressFinalize(this);
         }

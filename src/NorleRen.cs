@@ -550,9 +550,9 @@ namespace norleRen
           break;
           #endregion
       }
-      // Any command, known or not, keeps the loop running except exit, quit or q; a null read, as
-      // at end of input, also keeps it running.
-      return _exitCommand.Contains(_command) ? false : true;
+      // Any command, known or not, keeps the loop running except exit, quit or q, and a null read
+      // at end of input.
+      return _command is null || _exitCommand.Contains(_command) ? false : true;
     }
     #endregion
 
@@ -590,9 +590,9 @@ namespace norleRen
             return;
           }
 
-          // The MIME type comes from the extension only; unknown or missing extensions fall back
-          // to text/plain.
-          var extention = Path.GetExtension(path);
+          // The MIME type comes from the extension only, in any case; unknown or missing extensions
+          // fall back to text/plain.
+          var extention = Path.GetExtension(path).ToLower();
           response.ContentType = GetContentType(extention);
           response.Content = path;
           if (redirect)
@@ -617,8 +617,8 @@ namespace norleRen
           else
             bytes = File.ReadAllBytes(path);
 
-          // An empty body is never sent or logged here; error paths have already sent their own
-          // response and return an empty array.
+          // An empty body is never sent or logged here; error paths and an empty PHP output have
+          // already sent their own response and return an empty array.
           if (bytes.Length != 0)
           {
             response.Send(bytes);
@@ -714,7 +714,7 @@ namespace norleRen
         args = args + @" " + string.Join(" ", url.Queries.Select(q => QuoteArgument(q.Key + "=" + q.Value)));
 
       var bytes = new byte[] { };
-      // Empty PHP output counts as failure, and the raw script file is returned instead.
+      // Empty PHP output is answered with an empty body; the script file itself is never sent.
       if (PHP_Internal(args, out var buffer))
       {
         // On a parse error the status becomes 500 and the output is trimmed to start at the error
@@ -728,7 +728,7 @@ namespace norleRen
         bytes = _encoding.GetBytes(buffer);
       }
       else
-        bytes = File.ReadAllBytes(path);
+        context.Response.Send(bytes);
       return bytes;
     }
 

@@ -30,6 +30,7 @@ namespace norleRen.Tests
                     using (var socket = listener.AcceptSocket())
                     {
                         var response = new HttpsResponse(socket, _p12, "test") { ContentType = "text/html" };
+                        new HttpsResponse(null, _p12, "test").Dispose();
                         response.Send(Encoding.UTF8.GetBytes("<p>secure</p>"));
                         response.Dispose();
                     }

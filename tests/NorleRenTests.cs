@@ -90,6 +90,8 @@ namespace norleRen.Tests
             File.WriteAllText(Path.Combine(_dir, "html", "args.php"), "<?php echo implode('|', array_slice($argv, 1));");
             File.WriteAllText(Path.Combine(_dir, "html", "with", "index.php"), "<?php echo 'php index';");
             File.WriteAllText(Path.Combine(_dir, "html", "bad.php"), "<?php echo 'a' echo 'b';");
+            File.WriteAllText(Path.Combine(_dir, "html", "UP.PHP"), "<?php echo 'upper';");
+            File.WriteAllText(Path.Combine(_dir, "html", "quiet.php"), "<?php $secret = 1;");
 
             var res = Work.Get(_port, "/args.php?a=1&b=x%20y");
             Assert.StartsWith("HTTP/1.1 200 OK", res);
@@ -98,6 +100,10 @@ namespace norleRen.Tests
             var bad = Work.Get(_port, "/bad.php");
             Assert.StartsWith("HTTP/1.1 500", bad);
             Assert.Contains("Parse error:", Work.Body(bad));
+            Assert.Equal("upper", Work.Body(Work.Get(_port, "/UP.PHP")));
+            var quiet = Work.Get(_port, "/quiet.php");
+            Assert.StartsWith("HTTP/1.1 200 OK", quiet);
+            Assert.Equal("", Work.Body(quiet));
         }
 
         [Fact]
@@ -128,6 +134,8 @@ namespace norleRen.Tests
                 Assert.StartsWith("HTTP/1.1 200", Work.Get(_port, "/a.json"));
                 keys.Type("quit");
                 Assert.True(Work.WaitFor(() => wait.IsCompleted, 10));
+                Console.SetIn(TextReader.Null);
+                Assert.True(Task.Run(() => _server.KeyWait()).Wait(10000), "end of input stops the wait");
 
                 Assert.Contains("[netstat]", keys.Output);
                 Assert.Contains("Memory =>", keys.Output);
