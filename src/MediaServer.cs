@@ -388,7 +388,7 @@ namespace norleRen
             Dictionary<string, string> args = url.ParseArgs();
             if (args.Count > 0)
             {
-                if (!args.Keys.Any(a => _allowQueries.Contains(a))) return Error(context, "許可されていません.");
+                if (!args.Keys.All(a => _allowQueries.Contains(a))) return Error(context, "許可されていません.");
 
                 if (args.ContainsKey(_pr) && args[_pr] != _all)
                 {
@@ -569,7 +569,6 @@ namespace norleRen
             // ファイルリストがnullの場合にビジュアル的なメッセージを出す
             if (_fileReadTaskRun)
             {
-                _fileReadTaskRun = false;
                 return Error(context, "ファイルインデックスを生成中です.,しばらくお待ち下さい.", HttpStatusCode.InternalServerError);
             }
 
@@ -781,12 +780,13 @@ namespace norleRen
             Log.Touch(playlist);
 
             // コーデック取得
+            string videoCodec = _codec;
             if (!_nonVideoCodec.Contains(ri.Extension))
             {
-                TryCodec(ri);
+                videoCodec = TryCodec(ri);
             }
 
-            string codec = _nonVideoCodec.Contains(ri.Extension) ? "-vn" : "-c:v " + _codec;
+            string codec = _nonVideoCodec.Contains(ri.Extension) ? "-vn" : "-c:v " + videoCodec;
 
             var optionString = _ffmpegOptions[0].Replace("$Codec", codec)
                 .Replace("$filepath", ri.FullName)
@@ -800,8 +800,9 @@ namespace norleRen
             return result;
         }
 
-        private void TryCodec(RecordItem ri)
+        private string TryCodec(RecordItem ri)
         {
+            string codec = _codec;
             string level = FFMPEG.GetProperty(ri.FullName, "level");
             string codecName = FFMPEG.GetProperty(ri.FullName, "codec_name");
             int streamCount = FFMPEG.GetStreamsCount(ri.FullName);
@@ -810,11 +811,12 @@ namespace norleRen
             {
                 if (!_regexVp.IsMatch(codecName) && streamCount == 2 && levelValue > 0)
                 {
-                    _codec = "copy";
+                    codec = "copy";
                 }
             }
 
-            ri.Debug = level + ", " + codecName + ", " + _codec;
+            ri.Debug = level + ", " + codecName + ", " + codec;
+            return codec;
         }
 
         private async Task GenerateThumbNailTask()
@@ -1058,6 +1060,7 @@ namespace norleRen
                 if (!Directory.Exists(path)) return;
 
                 var ri = _archivesList.Find(f => f.Guid == ci.Guid);
+                if (ri == null) return;
 
                 var size = IO.GetAllFileInfo(path).Where(f => f.Extension == ".ts").Sum(f => f.Length);
 

@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ojo3Archiver;
+using ojo3Utility.Apps;
 using Xunit;
 
 namespace norleRen.Tests
@@ -167,6 +168,14 @@ namespace norleRen.Tests
             var ts = Work.Get(_port, $"/ts/{guid}/{segment}");
             Assert.Contains("Content-Type: video/mp2t", ts);
             Assert.Equal(new FileInfo(Path.Combine(Cache(guid), segment)).Length.ToString(), Regex.Match(ts, @"Content-Length: (\d+)").Groups[1].Value);
+
+            // news 01 was stream-copied; a source that can't be is still encoded to H.264 after it.
+            Ffmpeg($"-f lavfi -i testsrc=duration=2:size=160x120:rate=10 -c:v mpeg4 \"{_mediaDir}/drama/clip.avi\"");
+            Page("/any.dir?reload");
+            var clip = Item("drama/clip.avi");
+            Page("/view.video?" + clip);
+            Assert.True(Work.WaitFor(() => Encoded(clip)));
+            Assert.Equal("h264", FFMPEG.GetProperty(Path.Combine(Cache(clip), "000.ts"), "codec_name"));
         }
 
         [Fact]
