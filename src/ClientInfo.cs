@@ -27,9 +27,9 @@ namespace norleRen
         {
             try
             {
-                // Shutdown before Close lets pending data be flushed; any failure is swallowed so
-                // the references are still cleared.
-                Socket?.Shutdown(SocketShutdown.Both);
+                // Shutdown before Close lets pending data be flushed; it fails on a peer that has
+                // gone, and the socket and stream are closed all the same.
+                try { Socket?.Shutdown(SocketShutdown.Both); } catch (Exception) { }
                 Socket?.Close();
                 Socket?.Dispose();
 

@@ -70,10 +70,19 @@ namespace norleRen
                 byte[] respons = new byte[256];
                 int n = ns.Read(respons, 0, respons.Length);
                 bool mask = (respons[1] & 0b10000000) != 0;
-                int msgLength = respons[1] - 128, index = 2;
+                int msgLength = respons[1] & 0b01111111, index = 2;
 
-                if (mask)
+                // 126 과 127 은 뒤따르는 2 바이트나 8 바이트가 길이
+                if (msgLength == 126) { msgLength = (respons[2] << 8) + respons[3]; index = 4; }
+                else if (msgLength == 127) { msgLength = (int)IPAddress.NetworkToHostOrder(BitConverter.ToInt64(respons, 2)); index = 10; }
+
+                // 제어 프레임(close, ping 등)은 데이터가 아님
+                if (mask && (respons[0] & 0b00001000) == 0)
                 {
+                    // 마스크 키와 본문이 모두 도착할 때까지 읽음
+                    if (index + 4 + msgLength > respons.Length) Array.Resize(ref respons, index + 4 + msgLength);
+                    for (int r = 1; r > 0 && n < index + 4 + msgLength; n += r) r = ns.Read(respons, n, respons.Length - n);
+
                     byte[] decoded = new byte[msgLength];
                     byte[] mask_key = new[] { respons[index + 0], respons[index + 1], respons[index + 2], respons[index + 3] };
                     index += 4;
@@ -94,7 +103,7 @@ namespace norleRen
         {
             try
             {
-                Queue<string> queue = new Queue<string>(GenerateSegment(message, 125));
+                Queue<byte[]> queue = new Queue<byte[]>(GenerateSegment(_encoding.GetBytes(message), 125));
 
                 int count = queue.Count;
                 while (queue.Count > 0)
@@ -104,7 +113,7 @@ namespace norleRen
                     if (queue.Count > 1) header = GetHeader(false, !(queue.Count == count));  // 0b0000
                     else header = GetHeader(true, !(queue.Count == count));  // 0b1000
 
-                    byte[] sendBuffer = _encoding.GetBytes(queue.Dequeue());
+                    byte[] sendBuffer = queue.Dequeue();
                     header = (header << 7) + sendBuffer.Length;
 
                     ns.Write(IntToByteArray((ushort)(header)), 0, 2);
@@ -146,7 +155,7 @@ namespace norleRen
         {
             StringBuilder builder = new StringBuilder();
             builder.AppendLine("HTTP/1.1 101 Switching Protocols");
-            builder.AppendLine(string.Format("Date: {0:R}", DateTime.Now));
+            builder.AppendLine(string.Format("Date: {0:R}", DateTime.UtcNow));
             builder.AppendLine("Connection: Upgrade");
             builder.AppendLine("Upgrade: websocket");
             builder.AppendLine("Sec-WebSocket-Accept: " + swkaSha1Base64);
@@ -155,16 +164,16 @@ namespace norleRen
             return _encoding.GetBytes(builder.ToString());
         }
 
-        // 데이터 size 합
-        static IEnumerable<string> GenerateSegment(string original, int size)
+        // 데이터 size 합 (UTF-8 바이트로 나눔)
+        static IEnumerable<byte[]> GenerateSegment(byte[] original, int size)
         {
             int i = 0, length = original.Length;
             while ((length - i) > size)
             {
-                yield return original.Substring(i, size);
+                yield return original.Skip(i).Take(size).ToArray();
                 i += size;
             }
-            yield return original.Substring(i);
+            yield return original.Skip(i).ToArray();
         }
 
         static int GetHeader(bool finalFrame, bool continuationFrame)

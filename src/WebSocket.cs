@@ -69,10 +69,11 @@ namespace norleRen
             // _socket..
             if (_socket == null) return;
 
+            Socket client = null;
             try
             {
                 // client Connection wait
-                Socket client = await _socket.AcceptAsync();
+                client = await _socket.AcceptAsync();
                 NetworkStream ns = client.HandShake();
 
                 _ = Task.Run(() =>
@@ -81,37 +82,40 @@ namespace norleRen
                     string guid = ns.GetData();
                     IPAddress ip = client.ConvertIPAddress();
 
-                    ClientInfo removeClient = _clients.FirstOrDefault(c => c.IP.ToString() == ip.ToString() && c.Guid == guid);
-
-                    // IsConnected...
-                    if (removeClient != null)
+                    lock (_lock)
                     {
-                        if (removeClient.IsConnected)
+                        ClientInfo removeClient = _clients.FirstOrDefault(c => c.IP.ToString() == ip.ToString() && c.Guid == guid);
+
+                        // IsConnected...
+                        if (removeClient != null)
                         {
-                            removeClient.Socket.Shutdown(SocketShutdown.Both);
-                            removeClient.Socket.Close();
+                            if (removeClient.IsConnected)
+                            {
+                                removeClient.Socket.Shutdown(SocketShutdown.Both);
+                                removeClient.Socket.Close();
+                            }
+
+                            // 기존 Info 삭제...
+                            _clients.Remove(removeClient);
                         }
 
-                        // 기존 Info 삭제...
-                        lock (_lock) _clients.Remove(removeClient);
+                        // 새로운 Client info 맞춤.
+                        removeClient = new ClientInfo
+                        {
+                            IP = ip,
+                            Socket = client,
+                            NetworkStream = ns,
+
+                            Guid = guid,
+                            Sent = false
+                        };
+
+                        // 새로운 preWorkInfo 맞춤.
+                        _clients.Add(removeClient);
                     }
-
-                    // 새로운 Client info 맞춤.
-                    removeClient = new ClientInfo
-                    {
-                        IP = ip,
-                        Socket = client,
-                        NetworkStream = ns,
-
-                        Guid = guid,
-                        Sent = false
-                    };
-
-                    // 새로운 preWorkInfo 맞춤.
-                    lock (_lock) _clients.Add(removeClient);
                 });
             }
-            catch (Exception) { }
+            catch (Exception) { client?.Close(); }
         }
 
         // Client Infomation
@@ -127,7 +131,8 @@ namespace norleRen
 
             try
             {
-                ClientInfo client = _clients.Find(c => c.IP.ToString() == ip.ToString() && c.Guid == guid);
+                ClientInfo client;
+                lock (_lock) client = _clients.Find(c => c.IP.ToString() == ip.ToString() && c.Guid == guid);
 
                 if (client != null && client.IsConnected)
                 {
@@ -136,7 +141,7 @@ namespace norleRen
                     // close..
                     if (close)
                     {
-                        _clients?.Remove(client);
+                        lock (_lock) _clients?.Remove(client);
                         client.Dispose();
                     }
                 }
@@ -150,18 +155,21 @@ namespace norleRen
         // 명시적 호출 (소켓이 정상적으로 침해 되지 않음...)
         internal void Close()
         {
+            USocket.Dispose(ref _socket, true);
+
             if (!IsListening) return;
             IsListening = false;
-
-            USocket.Dispose(ref _socket, true);
 
             // Task
             UTask.Dispose(ref _task, ref _ctsWeb, true);
 
             // Clients...
-            foreach (ClientInfo client in _clients) if (client.IsConnected) client.Dispose();
-            _clients.Clear();
-            _clients = null;
+            lock (_lock)
+            {
+                foreach (ClientInfo client in _clients) if (client.IsConnected) client.Dispose();
+                _clients.Clear();
+                _clients = null;
+            }
         }
     }
 }

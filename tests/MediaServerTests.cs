@@ -153,7 +153,10 @@ namespace norleRen.Tests
 
                 var mask = new byte[] { 1, 2, 3, 4 };
                 var frame = new byte[] { 0x81, (byte)(0x80 | guid.Length) }.Concat(mask).Concat(guid.Select((c, i) => (byte)(c ^ mask[i % 4]))).ToArray();
-                stream.Write(frame, 0, frame.Length);
+                // The frame comes in two packets: its head and mask, then the text.
+                stream.Write(frame, 0, 6);
+                System.Threading.Thread.Sleep(300);
+                stream.Write(frame, 6, frame.Length - 6);
                 Assert.Equal(2, stream.Read(buffer, 0, 2));
                 Assert.Equal(0x81, buffer[0]);
                 var message = new byte[buffer[1]];
