@@ -780,13 +780,7 @@ namespace norleRen
             Log.Touch(playlist);
 
             // コーデック取得
-            string videoCodec = _codec;
-            if (!_nonVideoCodec.Contains(ri.Extension))
-            {
-                videoCodec = TryCodec(ri);
-            }
-
-            string codec = _nonVideoCodec.Contains(ri.Extension) ? "-vn" : "-c:v " + videoCodec;
+            string codec = _nonVideoCodec.Contains(ri.Extension) ? "-vn" : "-c:v " + TryCodec(ri);
 
             var optionString = _ffmpegOptions[0].Replace("$Codec", codec)
                 .Replace("$filepath", ri.FullName)
